@@ -31,9 +31,9 @@ namespace SecurityLib
             try
             {
                 hglobal = Marshal.SecureStringToGlobalAllocUnicode(secureString);
-                byte* ogn = (byte*)hglobal.ToPointer();
-                byte* mgn = (byte*)managedBytesHandle.AddrOfPinnedObject().ToPointer();
-                Buffer.MemoryCopy(ogn, mgn, managedBytes.Length, managedBytes.Length);
+                byte* ptrUnmanagedBytes = (byte*)hglobal.ToPointer();
+                byte* ptrManagedBytes = (byte*)managedBytesHandle.AddrOfPinnedObject().ToPointer();
+                Buffer.MemoryCopy(ptrUnmanagedBytes, ptrManagedBytes, managedBytes.Length, managedBytes.Length);
                 return Encrypt(rsa, managedBytes);
             }
             finally
